@@ -1,6 +1,5 @@
 namespace ConstructControl;
 
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 using System;
