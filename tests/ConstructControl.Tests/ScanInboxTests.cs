@@ -10,12 +10,11 @@ public sealed class ScanInboxTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    private string Write(string name, byte[] content, TimeSpan age)
+    private void Write(string name, byte[] content, TimeSpan age)
     {
         var file = Path.Combine(folder, name);
         File.WriteAllBytes(file, content);
         File.SetLastWriteTimeUtc(file, now - age);
-        return file;
     }
 
     [Fact]
