@@ -7,8 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using WinColor = System.Windows.Media.Color;
-using WinColorConverter = System.Windows.Media.ColorConverter;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Text.Json;
@@ -60,7 +58,7 @@ namespace ConstructControl.Setup
         private readonly string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Programs", "ConstructControl");
 
-        private static SolidColorBrush Brush(string value) => new((WinColor)WinColorConverter.ConvertFromString(value));
+        private static SolidColorBrush Brush(string value) => new((Color)ColorConverter.ConvertFromString(value));
         /// <summary>
         /// T picks a string by the current language flag; texts are resolved when set and are not
         /// updated by themselves when the language changes.
