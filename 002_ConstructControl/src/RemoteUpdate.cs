@@ -63,9 +63,10 @@ public static class RemoteUpdate
     private static HttpClient CreateClient()
     {
         // Redirects are off, so every request stays on the HTTPS host checked above.
-        var c = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
-        c.Timeout = TimeSpan.FromSeconds(45);
-        return c;
+        return new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+        {
+            Timeout = TimeSpan.FromSeconds(45)
+        };
     }
 
     internal static async Task CopyBounded(Stream source, Stream target, long limit,

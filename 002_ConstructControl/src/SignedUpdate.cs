@@ -23,7 +23,7 @@ public static class SignedUpdate
             ?? throw new InvalidDataException("Verification key unavailable.");
         using var reader = new StreamReader(keyStream);
         using var rsa = RSA.Create();
-        rsa.ImportFromPem(reader.ReadToEnd().AsSpan());
+        rsa.ImportFromPem(reader.ReadToEnd());
         if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             throw new InvalidDataException("Invalid signature.");
 
