@@ -64,7 +64,7 @@ public sealed class UpdateTests : IClassFixture<UpdateServer>, IDisposable
         };
     }
 
-    /// <summary>The envelope of DESIGN.md, signed with the test key's private half.</summary>
+    /// <summary>The update envelope {payload, signature} that SignedUpdate reads, signed with the test key's private half.</summary>
     private static byte[] Envelope(Dictionary<string, object> payload)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(payload);
